@@ -41,6 +41,15 @@ namespace esridemo.Tools
             // next line throws.
             this._FLayer = map1.Layers["BusinessLayer"] as FeatureLayer;
             this._GLayer = new GraphicsLayer();
+            this._BtnBatchAnalysis = new Button()
+            {
+                Content = "批量分析",
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Top,
+                Visibility = Visibility.Collapsed
+            };
+            this._BtnBatchAnalysis.Click += _BtnBatchAnalysis_Click;
+            (map1.Parent as Grid).Children.Add(this._BtnBatchAnalysis);
 
             App app = Application.Current as App;
             // This replaces any collection stored by an earlier instance, so "AllStores" always
@@ -69,6 +78,7 @@ namespace esridemo.Tools
                     {
                         (this._PhoneAppPage.ApplicationBar.MenuItems[0] as ApplicationBarMenuItem).IsEnabled = false;
                         this.map1.Layers.Add(this._GLayer);
+                        this._BtnBatchAnalysis.Visibility = Visibility.Visible;
 
                         this._FLayer.MouseLeftButtonDown += _FLayer_MouseLeftButtonDown;
 
@@ -113,6 +123,7 @@ namespace esridemo.Tools
                         (this._PhoneAppPage.ApplicationBar.MenuItems[0] as ApplicationBarMenuItem).IsEnabled = true;
                         this._FLayer.MouseLeftButtonDown -= _FLayer_MouseLeftButtonDown;
                         this.map1.Layers.Remove(this._GLayer);
+                        this._BtnBatchAnalysis.Visibility = Visibility.Collapsed;
                         (this._BusyIndicator.Child as TextBlock).Text = "查询中......";
                         this._BusyIndicator.Width = 140;
                         this._BusyIndicator.Margin = new Thickness(0, 0, 0, 0);

@@ -109,6 +109,7 @@ namespace esridemo.Tools
                     // one handler per Draw instance.
                     _draw.DrawComplete += new EventHandler<DrawEventArgs>(_draw_DrawComplete);
                     _draw.IsEnabled = true;
+                    _chkboxDrawPattern.Visibility = Visibility.Visible;
                 }
                 else
                 {
@@ -180,8 +181,8 @@ namespace esridemo.Tools
                 queryTask .Failed += new EventHandler<TaskFailedEventArgs>((s, a) =>
                 {
                     MessageBox.Show("查询失败:SDS暂不提供空间查询功能"+a.Error.Message);
+                    _busyIndicator.Visibility = Visibility.Collapsed;
                 });
-                // On failure the busy indicator is not hidden by this code.
                 _busyIndicator.Visibility = Visibility.Visible;
 
             // The query starts after a one second delay, giving the busy indicator time to appear

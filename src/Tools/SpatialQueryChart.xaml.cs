@@ -38,7 +38,7 @@ namespace esridemo.Tools
             else
                 Chart1.Width = 600 + (_Graphics.Count - 6) * 80;
             //显示柱状图
-            int start = 23;
+            int start = 24;
             int end = 30;
 
             foreach (Graphic g in _Graphics)
