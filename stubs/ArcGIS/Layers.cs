@@ -23,9 +23,6 @@ namespace ESRI.ArcGIS.Client
         public bool Visible { get; set; } = true;
         public double Opacity { get; set; } = 1;
 
-        /// <summary>Why the layer failed to start, once InitializationFailed was raised.</summary>
-        public Exception InitializationFailure { get; private set; }
-
         public event EventHandler InitializationFailed;
 
         /// <summary>Called when the layer is added to a map's Layers.</summary>
@@ -33,9 +30,8 @@ namespace ESRI.ArcGIS.Client
         {
         }
 
-        internal void Fail(Exception error)
+        internal void Fail()
         {
-            InitializationFailure = error;
             InitializationFailed?.Invoke(this, EventArgs.Empty);
         }
     }
@@ -122,9 +118,9 @@ namespace ESRI.ArcGIS.Client
                 string url = Url + "/query?where=1%3D1&outFields=" + Uri.EscapeDataString(fields) + "&outSR=102100&returnGeometry=true&f=json";
                 features = EsriJson.ReadFeatureSet(await EsriJson.Request(url, null, CancellationToken.None), null);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                Fail(e);
+                Fail();
                 return;
             }
             foreach (Graphic g in features.Features)
@@ -152,17 +148,10 @@ namespace ESRI.ArcGIS.Client
         {
             Envelopes.AddOrUpdate(element, envelope);
         }
-
-        public static Envelope GetEnvelope(UIElement element)
-        {
-            Envelope envelope;
-            return Envelopes.TryGetValue(element, out envelope) ? envelope : null;
-        }
     }
 
     public class ArcGISTiledMapServiceLayer : Layer
     {
-        public string Url { get; set; }
     }
 }
 
@@ -170,6 +159,5 @@ namespace ESRI.ArcGIS.Client.Bing
 {
     public class TileLayer : Layer
     {
-        public string LayerStyle { get; set; }
     }
 }

@@ -13,13 +13,9 @@ namespace ESRI.ArcGIS.Client.Tasks
 {
     public enum GeometryType { Point, MultiPoint, Polyline, Polygon, Envelope }
 
-    public enum SpatialRelationship
-    {
-        esriSpatialRelIntersects, esriSpatialRelContains, esriSpatialRelCrosses, esriSpatialRelEnvelopeIntersects,
-        esriSpatialRelIndexIntersects, esriSpatialRelOverlaps, esriSpatialRelTouches, esriSpatialRelWithin
-    }
+    public enum SpatialRelationship { esriSpatialRelIntersects, esriSpatialRelContains, esriSpatialRelWithin }
 
-    public enum LinearUnit { Meter = 9001, Foot = 9002, NauticalMile = 9030, Kilometer = 9036, StatuteMile = 9093 }
+    public enum LinearUnit { Meter = 9001, Kilometer = 9036 }
 
     /// <summary>Field names; Parse splits on commas, so XAML can give OutFields="*".</summary>
     public class OutFields : List<string>
@@ -82,7 +78,7 @@ namespace ESRI.ArcGIS.Client.Tasks
 
         /// <summary>Posts the form with f=json to Url + path and reads the reply; null when cancelled, or when
         /// it failed, after raising Failed.</summary>
-        internal async Task<T> Send<T>(string path, Dictionary<string, string> form, Func<JsonNode, T> read, object userState) where T : class
+        internal async Task<T> Send<T>(string path, Dictionary<string, string> form, Func<JsonNode, T> read) where T : class
         {
             CancellationToken token = _cancel.Token;
             form["f"] = "json";
@@ -94,7 +90,7 @@ namespace ESRI.ArcGIS.Client.Tasks
             catch (Exception e)
             {
                 if (!token.IsCancellationRequested)
-                    Failed?.Invoke(this, new TaskFailedEventArgs { Error = e, UserState = userState });
+                    Failed?.Invoke(this, new TaskFailedEventArgs { Error = e });
                 return null;
             }
         }
@@ -121,7 +117,7 @@ namespace ESRI.ArcGIS.Client.Tasks
 
         public event EventHandler<QueryEventArgs> ExecuteCompleted;
 
-        public async void ExecuteAsync(Query query, object userState = null)
+        public async void ExecuteAsync(Query query)
         {
             var form = new Dictionary<string, string>
             {
@@ -137,7 +133,7 @@ namespace ESRI.ArcGIS.Client.Tasks
                 if (query.Geometry.SpatialReference != null)
                     form["inSR"] = query.Geometry.SpatialReference.WKID.ToString(CultureInfo.InvariantCulture);
             }
-            FeatureSet set = await Send("/query", form, reply => EsriJson.ReadFeatureSet(reply, null), userState);
+            FeatureSet set = await Send("/query", form, reply => EsriJson.ReadFeatureSet(reply, null));
             if (set != null)
                 ExecuteCompleted?.Invoke(this, new QueryEventArgs { FeatureSet = set });
         }
@@ -225,7 +221,7 @@ namespace ESRI.ArcGIS.Client.Tasks
 
         /// <summary>Runs the task at Url + "/execute"; GPFeatureRecordSetLayer and GPRecordSet results are read,
         /// others are left out.</summary>
-        public async void ExecuteAsync(List<GPParameter> parameters, object userState = null)
+        public async void ExecuteAsync(List<GPParameter> parameters)
         {
             var form = parameters.ToDictionary(p => p.Name, p => p.FormValue());
             GPExecuteResults results = await Send("/execute", form, reply =>
@@ -240,7 +236,7 @@ namespace ESRI.ArcGIS.Client.Tasks
                         read.OutParameters.Add(new GPRecordSet(name, EsriJson.ReadFeatureSet(r["value"], null)));
                 }
                 return read;
-            }, userState);
+            });
             if (results != null)
                 ExecuteCompleted?.Invoke(this, new GPExecuteCompleteEventArgs { Results = results });
         }
@@ -271,7 +267,7 @@ namespace ESRI.ArcGIS.Client.Tasks
 
         /// <summary>Buffers the features' geometries at Url + "/buffer"; results are in OutSpatialReference, else
         /// in the input's.</summary>
-        public async void BufferAsync(BufferParameters parameters, object userState = null)
+        public async void BufferAsync(BufferParameters parameters)
         {
             Geometry.Geometry first = parameters.Features[0].Geometry;
             SpatialReference inSR = first.SpatialReference ?? parameters.BufferSpatialReference;
@@ -294,7 +290,7 @@ namespace ESRI.ArcGIS.Client.Tasks
             foreach (string unset in form.Where(kv => kv.Value == null).Select(kv => kv.Key).ToList())
                 form.Remove(unset);
             List<Graphic> results = await Send("/buffer", form, reply => reply["geometries"].AsArray()
-                .Select(g => new Graphic { Geometry = EsriJson.ReadGeometry(g, outSR) }).ToList(), userState);
+                .Select(g => new Graphic { Geometry = EsriJson.ReadGeometry(g, outSR) }).ToList());
             if (results != null)
                 BufferCompleted?.Invoke(this, new GraphicsEventArgs { Results = results });
         }

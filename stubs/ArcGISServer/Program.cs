@@ -47,7 +47,7 @@ Map("Business/MapServer/0/query", p =>
     var inSr = Sr(Opt(p, "inSR"), 4326);
     var outSr = Sr(Opt(p, "outSR"), 4326);
     var gs = Opt(p, "geometry");
-    var filter = gs == null ? null : gs.StartsWith('{') ? Geo(JsonNode.Parse(gs), inSr, 4326) : Simple(gs, inSr);
+    var filter = gs == null ? null : Geo(JsonNode.Parse(gs), inSr, 4326);
     var fields = (Opt(p, "outFields") ?? "*").Split(',', StringSplitOptions.TrimEntries);
     var all = fields.Contains("*");
     var features = new JsonArray();
@@ -122,7 +122,7 @@ Map("Geometry/GeometryServer/buffer", p =>
     var bufSr = Sr(Opt(p, "bufferSR"), inSr);
     var outSr = Sr(Opt(p, "outSR"), inSr);
     var unit = Opt(p, "unit");
-    if (unit is not (null or "9001" or "esriSRUnit_Meter"))
+    if (unit is not (null or "9001"))
     {
         throw new Bad($"Unsupported unit '{unit}' (only 9001, metres)");
     }
@@ -165,11 +165,11 @@ void Map(string path, Func<Query, JsonNode> handler)
                 }
             }
             var f = Opt(p, "f") ?? "json";
-            res = f is "json" or "pjson" ? handler(p) : throw new Bad($"Unsupported format '{f}'");
+            res = f == "json" ? handler(p) : throw new Bad($"Unsupported format '{f}'");
         }
         catch (Exception e)
         {
-            res = new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["message"] = e is Bad ? e.Message : "Invalid input: " + e.Message, ["details"] = new JsonArray() } };
+            res = new JsonObject { ["error"] = new JsonObject { ["code"] = 400, ["message"] = e is Bad ? e.Message : "Invalid input: " + e.Message } };
         }
         return Results.Text(res.ToJsonString(json), "application/json; charset=utf-8");
     });
@@ -197,8 +197,7 @@ JsonObject Wkid(int w) => new() { ["wkid"] = w };
 
 JsonNode Result(string name, string type, JsonNode value) => new JsonObject
 {
-    ["results"] = new JsonArray(new JsonObject { ["paramName"] = name, ["dataType"] = type, ["value"] = value }),
-    ["messages"] = new JsonArray()
+    ["results"] = new JsonArray(new JsonObject { ["paramName"] = name, ["dataType"] = type, ["value"] = value })
 };
 
 (double, double) ToMerc(double x, double y) => (R * x * Math.PI / 180, R * Math.Log(Math.Tan(Math.PI / 4 + y * Math.PI / 360)));
@@ -214,18 +213,6 @@ Geometry Project(Geometry g, int from, int to)
     var h = g.Copy();
     h.Apply(new Reproject(from == 4326 ? ToMerc : ToGeo));
     return h;
-}
-
-Geometry Simple(string s, int sr)
-{
-    var n = s.Split(',').Select(Num).ToArray();
-    Geometry g = n.Length switch
-    {
-        2 => gf.CreatePoint(new Coordinate(n[0], n[1])),
-        4 => gf.ToGeometry(new Envelope(n[0], n[2], n[1], n[3])),
-        _ => throw new Bad("Invalid geometry")
-    };
-    return Project(g, sr, 4326);
 }
 
 Geometry Geo(JsonNode j, int sr, int to)
