@@ -93,10 +93,11 @@ namespace Emulator
                     item.RaiseClick();
                     break;
                 case "tap":
-                    var layer = Map == null ? null : Map.Layers.OfType<GraphicsLayer>().Reverse().FirstOrDefault(l => l.Visible && Store(l, arg) != null);
-                    if (layer == null)
+                    Map map = Map;
+                    var hit = map?.Layers.OfType<GraphicsLayer>().Reverse().Where(l => l.Visible).Select(l => new { Layer = l, Store = Store(l, arg) }).FirstOrDefault(h => h.Store != null);
+                    if (hit == null)
                         return NotOnScreen(command);
-                    Map.TapGraphic(layer, Store(layer, arg));
+                    map.TapGraphic(hit.Layer, hit.Store);
                     break;
                 case "tapmap":
                     Map.TapMap(Map.Extent.GetCenter());
