@@ -121,6 +121,9 @@ namespace Emulator
                         return NotOnScreen(command);
                     slider.Value = double.Parse(arg);
                     break;
+                case "turn":
+                    Page.Turn(arg == "landscape" ? PageOrientation.LandscapeLeft : PageOrientation.PortraitUp);
+                    break;
                 case "key":
                     Map.RaiseKeyUp((Key)Enum.Parse(typeof(Key), arg, true));
                     break;
@@ -183,10 +186,12 @@ namespace Emulator
         public static string Screen()
         {
             var s = new StringWriter();
-            s.WriteLine("[screen] " + Page.GetType().Name + (Popup.Opened.Count > 0 ? " (under the splash screen)" : ""));
+            s.WriteLine("[screen] " + Page.GetType().Name + " " + Page.Orientation + (Popup.Opened.Count > 0 ? " (under the splash screen)" : ""));
             foreach (FrameworkElement e in Visible(Page))
             {
-                if (e is CheckBox)
+                if (e is ScrollViewer)
+                    s.WriteLine("  scrollviewer width " + e.Width);
+                else if (e is CheckBox)
                     s.WriteLine("  checkbox " + Text(e) + ((e as CheckBox).IsChecked == true ? " [x]" : " [ ]"));
                 else if (e is Button)
                     s.WriteLine("  button " + (e.Name ?? Text(e)));

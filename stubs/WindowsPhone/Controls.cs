@@ -131,7 +131,19 @@ namespace System.Windows.Controls
     public class Slider : Control
     {
         private double _value;
-        public double Minimum { get; set; }
+        private double _minimum;
+
+        /// <summary>As on the phone, a value below a new minimum is raised to it.</summary>
+        public double Minimum
+        {
+            get { return _minimum; }
+            set
+            {
+                _minimum = value;
+                Value = _value;
+            }
+        }
+
         public double Maximum { get; set; } = 10;
         public double SmallChange { get; set; }
         public double LargeChange { get; set; }

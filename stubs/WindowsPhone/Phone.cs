@@ -129,6 +129,15 @@ namespace Microsoft.Phone.Controls
         public SupportedPageOrientation SupportedOrientations { get; set; }
         public event EventHandler<OrientationChangedEventArgs> OrientationChanged;
 
+        /// <summary>The phone turned: the page turns where its SupportedOrientations allow it.</summary>
+        public void Turn(PageOrientation orientation)
+        {
+            if (((int)SupportedOrientations & (int)orientation & 3) == 0 || Orientation == orientation)
+                return;
+            Orientation = orientation;
+            OrientationChanged?.Invoke(this, new OrientationChangedEventArgs(orientation));
+        }
+
         protected virtual void OnNavigatedTo(NavigationEventArgs e)
         {
         }

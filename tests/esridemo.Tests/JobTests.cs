@@ -83,7 +83,9 @@ namespace esridemo.Tests
         public void TimeQuery_SizesEachStoreByTheChosenDaysSales()
         {
             Device.Start();
-            Device.Do("bar 时间查询\nwait 400\nslide 15");
+            Device.Do("bar 时间查询\nwait 400\npress 连续查看\nwait 450");
+            Assert.Contains("text 时间:11月2日", Device.Screen());
+            Device.Do("press 连续查看\nslide 15");
             Assert.False(Device.Stores.Visible);
             Assert.Contains("text 时间:11月15日", Device.Screen());
             var symbols = (Device.Map.Layers[3] as GraphicsLayer).Graphics;

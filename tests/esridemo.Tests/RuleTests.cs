@@ -46,6 +46,16 @@ namespace esridemo.Tests
         }
 
         [Fact]
+        public void SalesTotal_TheChartWidensInLandscapeAndNarrowsBackInPortrait()
+        {
+            Device.Start();
+            Device.Do("bar 销售总额\ndraw 116.30,39.97 116.34,39.97 116.34,40.09 116.30,40.09\nwait 1500\nturn landscape", "ok\n");
+            Assert.Contains("scrollviewer width 650", Device.Screen());
+            Device.Do("turn portrait");
+            Assert.Contains("scrollviewer width 420", Device.Screen());
+        }
+
+        [Fact]
         public void BusinessAnalysis_ConclusionIsAbnormalWhenTheWeekFallsShortByOver500000()
         {
             Device.Start();
