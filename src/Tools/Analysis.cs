@@ -26,6 +26,7 @@ namespace esridemo.Tools
         private bool _IsBatchAnalysis = false;
         private FeatureLayer _FLayer;
         private bool _FakeProgressing = false;
+        private DispatcherTimer _FakeTimer;
         private GraphicsLayer _GLayer;
         private PhoneApplicationPage _PhoneAppPage;
         private Border _BusyIndicator;
@@ -315,15 +316,15 @@ namespace esridemo.Tools
 
         private void FakePopGPCompleted()
         {
-            DispatcherTimer dt = new DispatcherTimer();
+            DispatcherTimer dt = _FakeTimer = new DispatcherTimer();
             Random rdm = new Random();
             // Tick fires 6500 to 9499 ms after start, because Random.Next(3000) returns 0 to 2999.
             dt.Interval = TimeSpan.FromMilliseconds(6500 + rdm.Next(3000));
             dt.Tick += (s, a) =>
             {
                 dt.Stop();
-                // CancelPreviousRequest clears this flag, so a tick left over from an earlier tap
-                // does nothing once a newer tap or a deactivation has happened.
+                // CancelPreviousRequest stops this timer and clears this flag, so a tick left over
+                // from an earlier tap does nothing once a newer tap or a deactivation has happened.
                 if (_FakeProgressing)
                 {
                     this._BusyIndicator.Visibility = Visibility.Collapsed;
@@ -387,6 +388,8 @@ namespace esridemo.Tools
         private void CancelPreviousRequest()
         {
             _FakeProgressing = false;
+            if (_FakeTimer != null)
+                _FakeTimer.Stop();
             this._geometry.CancelAsync();
             this._gpPopulation.CancelAsync();
             this._gpDriveTime.CancelAsync();

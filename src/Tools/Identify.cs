@@ -21,6 +21,8 @@ namespace esridemo.Tools
         /// </summary>
         private bool _isNormalMapTap;//默认单击地图会取消选中，但是在点击Graphic后500毫秒内单击地图取消选中失效，其余时间均有效
 
+        private DispatcherTimer _tapTimer;
+
         private ElementLayer _elementLayer;//用于展示单个Graphic的详细信息，类似Tag
 
         public Map _map1 { get; set; }
@@ -88,8 +90,11 @@ namespace esridemo.Tools
         void GLayer_MouseLeftButtonDown(object sender, GraphicMouseButtonEventArgs e)
         {
             _isNormalMapTap = false;
-            // A new timer per tap; each one sets the flag back to true after 500 ms.
-            DispatcherTimer dt = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(500) };
+            // A new timer per tap stops the previous one, so the flag goes back to true 500 ms after
+            // the last tap.
+            if (_tapTimer != null)
+                _tapTimer.Stop();
+            DispatcherTimer dt = _tapTimer = new DispatcherTimer() { Interval = TimeSpan.FromMilliseconds(500) };
             dt.Tick += (s, a) => { _isNormalMapTap = true; dt.Stop(); };
             dt.Start();//500毫秒内不响应地图单击事件
             if (GLayer.SelectedGraphics.Count() > 0)

@@ -95,8 +95,9 @@ namespace esridemo.Tools
                             map1.Layers.Add(_GLayer);                
                     if (_draw == null)
                         _draw = new Draw(map1);
-                    // Each activation starts in freehand mode regardless of the checkbox state.
+                    // Each activation starts in freehand mode, and the checkbox is checked to show it.
                     _usingFreeHand = true;//打开时是否在使用regular模式表示为自由手绘，为false表示自由手绘失效
+                    _chkboxDrawPattern.IsChecked = _usingFreeHand;
                     _draw.DrawMode = _usingFreeHand ? DrawMode.Freehand : DrawMode.Polygon;//默认打开自由手绘模式
                     _draw.LineSymbol = new SimpleLineSymbol(Colors.Red, 4);
                     _draw.FillSymbol = new SimpleFillSymbol()

@@ -60,6 +60,8 @@ namespace esridemo.Tools
                         InitSymbols();
                         _chkboxAutoPlay.Visibility = Visibility.Visible;
                         _slider.ValueChanged += new RoutedPropertyChangedEventHandler<double>(_slider_ValueChanged);
+                        // InitSymbols shows day one, so the slider and its day text go back to it.
+                        _slider.Value = 1;
                         map1.ExtentChanged += new EventHandler<ExtentEventArgs>(map1_ExtentChanged);
                     }
                     else
@@ -197,9 +199,9 @@ namespace esridemo.Tools
                 double symbolsize = -1;
                 // This sizes the first day's symbols when activating. Later days are resized in
                 // ChangeSymbolAndText.
-                if ((double)graphic.Attributes["D1101"] <= (_salesmax + _salesmin) / 2 * 1 / 3)
+                if ((double)graphic.Attributes["D1101"] <= (_salesmax - _salesmin) * 1 / 3)
                     symbolsize = (int)SymbolSize.small;
-                else if ((double)graphic.Attributes["D1101"] > (_salesmax + _salesmin) / 2 * 1 / 3 && (double)graphic.Attributes["D1101"] <= (_salesmax + _salesmin) / 2 * 2 / 3)
+                else if ((double)graphic.Attributes["D1101"] > (_salesmax - _salesmin) * 1 / 3 && (double)graphic.Attributes["D1101"] <= (_salesmax - _salesmin) * 2 / 3)
                     symbolsize = (int)SymbolSize.middle;
                 else
                     symbolsize = (int)SymbolSize.large;

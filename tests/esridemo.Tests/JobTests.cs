@@ -83,22 +83,16 @@ namespace esridemo.Tests
         public void TimeQuery_SizesEachStoreByTheChosenDaysSales()
         {
             Device.Start();
-            Device.Do("bar 时间查询\nwait 400\npress 连续查看\nwait 450");
+            Device.Do("bar 时间查询\nwait 400");
+            AssertSizesAndLabels(1);
+            Device.Do("press 连续查看\nwait 450");
             Assert.Contains("text 时间:11月2日", Device.Screen());
             Device.Do("press 连续查看\nslide 15");
             Assert.False(Device.Stores.Visible);
             Assert.Contains("text 时间:11月15日", Device.Screen());
+            AssertSizesAndLabels(15);
             var symbols = (Device.Map.Layers[3] as GraphicsLayer).Graphics;
             var labels = Device.Map.Layers[4] as GraphicsLayer;
-            double[] all = Device.Stores.Graphics.SelectMany(g => Enumerable.Range(1, 30).Select(d => (double)g.Attributes["D11" + d.ToString("00")])).ToArray();
-            double third = (all.Max() - Math.Min(0, all.Min())) / 3;
-            foreach (Graphic store in Device.Stores.Graphics)
-            {
-                double sales = (double)store.Attributes["D1115"];
-                var symbol = symbols.Single(g => g.Geometry == store.Geometry).Symbol as PictureMarkerSymbol;
-                Assert.Equal(sales <= third ? 20 : sales <= 2 * third ? 40 : 60, symbol.Width);
-                Assert.Contains(labels.Graphics, g => (g.Symbol as TextSymbol).Text == sales.ToString("###,###"));
-            }
             Assert.Equal(3, symbols.Select(g => (g.Symbol as PictureMarkerSymbol).Width).Distinct().Count());
             Assert.False(labels.Visible);
             Device.Map.Zoom(3);
@@ -107,6 +101,26 @@ namespace esridemo.Tests
             Assert.Contains("text 时间:11月17日", Device.Screen());
             Device.Do("press 连续查看\nslide 30\npress 连续查看\nwait 450");
             Assert.Contains("text 时间:11月1日", Device.Screen());
+            Device.Do("press 连续查看\nslide 30\nmenu 清空操作\nwait 400\nbar 时间查询\nwait 400");
+            Assert.Contains("text 时间:11月1日", Device.Screen());
+            AssertSizesAndLabels(1);
+        }
+
+        /// <summary>Each store's symbol is small, middle or large by the day's sales against thirds of the
+        /// sales range over all days, and its label shows the sales.</summary>
+        private static void AssertSizesAndLabels(int day)
+        {
+            var symbols = (Device.Map.Layers[3] as GraphicsLayer).Graphics;
+            var labels = Device.Map.Layers[4] as GraphicsLayer;
+            double[] all = Device.Stores.Graphics.SelectMany(g => Enumerable.Range(1, 30).Select(d => (double)g.Attributes["D11" + d.ToString("00")])).ToArray();
+            double third = (all.Max() - Math.Min(0, all.Min())) / 3;
+            foreach (Graphic store in Device.Stores.Graphics)
+            {
+                double sales = (double)store.Attributes["D11" + day.ToString("00")];
+                var symbol = symbols.Single(g => g.Geometry == store.Geometry).Symbol as PictureMarkerSymbol;
+                Assert.Equal(sales <= third ? 20 : sales <= 2 * third ? 40 : 60, symbol.Width);
+                Assert.Contains(labels.Graphics, g => (g.Symbol as TextSymbol).Text == sales.ToString("###,###"));
+            }
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace esridemo.Tests
         public void SalesTotal_PolygonDrawingAndAnOutlineWithNoStore()
         {
             Device.Start();
-            Device.Do("bar 销售总额\npress 自由手势？\npress 自由手势？");
+            Device.Do("bar 销售总额\npress 自由手势？");
             Device.Do("draw 116.40,40.02 116.42,40.02 116.42,40.04\nwait 1500");
             Assert.Contains("[message] 未选中任何店面", Device.Output);
             Assert.Contains("checkbox 自由手势？ [ ]", Device.Screen());
@@ -56,10 +56,13 @@ namespace esridemo.Tests
         }
 
         [Fact]
-        public void BusinessAnalysis_ConclusionIsAbnormalWhenTheWeekFallsShortByOver500000()
+        public void BusinessAnalysis_ASecondTapReportsOnlyThatStore_AbnormalWhenItsWeekFallsShortByOver500000()
         {
             Device.Start();
-            Device.Do("bar 营业分析\ntap 回龙观\nwait 10000");
+            Device.Do("bar 营业分析\ntap 中关村\nwait 5000\ntap 回龙观\nwait 4500");
+            Assert.DoesNotContain("AnalysisReport", Device.Output);
+            Device.Do("wait 6000");
+            Assert.Single(Device.Output.Split('\n'), line => line == "[navigated] esridemo.AnalysisReport");
             Assert.Contains("text 营业状况异常!\n预期周收益减少了", Device.Screen());
         }
 
