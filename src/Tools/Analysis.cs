@@ -18,7 +18,7 @@ namespace esridemo.Tools
 
     public class Analysis
     {
-        private Dictionary<int, double> _OrigianlOpacity = new Dictionary<int, double>(2);
+        private Dictionary<int, double> _OriginalOpacity = new Dictionary<int, double>(2);
         private Geoprocessor _gpDriveTime = new Geoprocessor(Application.Current.Resources["GPDriveTime"] as string);
         private Geoprocessor _gpPopulation = new Geoprocessor(Application.Current.Resources["GPPopulation"] as string);
         private GeometryService _geometry = new GeometryService(Application.Current.Resources["GeometryService"] as string);
@@ -89,8 +89,8 @@ namespace esridemo.Tools
                         this._BusyIndicator.Margin = new Thickness(0, 0, 0, 150);
                         // These saved values are what ChangeMapOpacity scales from and restores
                         // to, so they must be read before any dimming.
-                        _OrigianlOpacity[0] = this.map1.Layers[0].Opacity;
-                        _OrigianlOpacity[1] = this.map1.Layers[1].Opacity;
+                        _OriginalOpacity[0] = this.map1.Layers[0].Opacity;
+                        _OriginalOpacity[1] = this.map1.Layers[1].Opacity;
                         this._gpDriveTime.ExecuteCompleted += gpDriveTime_ExecuteCompleted;
                         this._gpDriveTime.Failed += (s, a) =>
                         {
@@ -375,13 +375,13 @@ namespace esridemo.Tools
             // been set to true.
             if (d == -1)
             {
-                this.map1.Layers[0].Opacity = _OrigianlOpacity[0];
-                this.map1.Layers[1].Opacity = _OrigianlOpacity[1];
+                this.map1.Layers[0].Opacity = _OriginalOpacity[0];
+                this.map1.Layers[1].Opacity = _OriginalOpacity[1];
             }
             else
             {
-                this.map1.Layers[0].Opacity = _OrigianlOpacity[0] * d;
-                this.map1.Layers[1].Opacity = _OrigianlOpacity[1] * d;
+                this.map1.Layers[0].Opacity = _OriginalOpacity[0] * d;
+                this.map1.Layers[1].Opacity = _OriginalOpacity[1] * d;
             }
         }
 

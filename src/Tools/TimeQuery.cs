@@ -227,7 +227,7 @@ namespace esridemo.Tools
 
 
 
-                Graphic grapicText = new Graphic()
+                Graphic graphicText = new Graphic()
                 {
                     Geometry = graphic.Geometry,
                     Symbol = new TextSymbol()
@@ -241,10 +241,10 @@ namespace esridemo.Tools
                 };
                 // This takes its control template from the "LegendTextSymbol" resource, which must
                 // exist in the application resources.
-                grapicText.Symbol.ControlTemplate = (Application.Current.Resources["LegendTextSymbol"] as TextSymbol).ControlTemplate;
-                graphic.Attributes.Add("text", grapicText);
+                graphicText.Symbol.ControlTemplate = (Application.Current.Resources["LegendTextSymbol"] as TextSymbol).ControlTemplate;
+                graphic.Attributes.Add("text", graphicText);
                 
-                _GLayerText.Graphics.Add(grapicText);
+                _GLayerText.Graphics.Add(graphicText);
                 _GLayerSymbol.Graphics.Add(graphicSymbol);
             }
             // Labels start hidden until the next extent change decides by resolution.
@@ -382,11 +382,11 @@ namespace esridemo.Tools
     {
         object System.Windows.Data.IValueConverter.Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            IDictionary<string, object> orginalvalue = value as IDictionary<string, object>;
+            IDictionary<string, object> originalValue = value as IDictionary<string, object>;
 
-            if (orginalvalue != null && orginalvalue.ContainsKey(parameter as string))
+            if (originalValue != null && originalValue.ContainsKey(parameter as string))
             {
-                return string.Format("{0:N}", (double)(orginalvalue[parameter as string]));
+                return string.Format("{0:N}", (double)(originalValue[parameter as string]));
             }
 
             return null;
