@@ -347,8 +347,8 @@ namespace esridemo.Tools
                     {
                         // This reads the graphic that the tap handler stored. The report's
                         // population comes from that store's "pop" attribute.
-                        Graphic glic = app.AppParameters["AnalysisGraphic"] as Graphic;
-                        _PhoneAppPage.NavigationService.Navigate(new Uri(string.Format("/Tools/AnalysisReport.xaml?population={0}", glic.Attributes["pop"].ToString()), UriKind.Relative));
+                        Graphic analysisGraphic = app.AppParameters["AnalysisGraphic"] as Graphic;
+                        _PhoneAppPage.NavigationService.Navigate(new Uri(string.Format("/Tools/AnalysisReport.xaml?population={0}", analysisGraphic.Attributes["pop"].ToString()), UriKind.Relative));
                     }
                 }
 

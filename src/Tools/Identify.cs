@@ -99,13 +99,12 @@ namespace esridemo.Tools
             dt.Start();//500毫秒内不响应地图单击事件
             if (GLayer.SelectedGraphics.Count() > 0)
                 GLayer.SelectedGraphics.ToList()[0].UnSelect();//取消其他项的选中
-            Graphic g = e.Graphic;
             _elementLayer.Children.Clear();
-            InfoWindow SIdentifyLt = new InfoWindow(_elementLayer, e.Graphic);//提供点击图形的属性
+            InfoWindow infoWindow = new InfoWindow(_elementLayer, e.Graphic);//提供点击图形的属性
             // A zero-size envelope at the point anchors the info window there; the graphic
             // geometry must be a MapPoint.
-            ElementLayer.SetEnvelope(SIdentifyLt, new Envelope(e.Graphic.Geometry as MapPoint, e.Graphic.Geometry as MapPoint));
-            _elementLayer.Children.Add(SIdentifyLt);
+            ElementLayer.SetEnvelope(infoWindow, new Envelope(e.Graphic.Geometry as MapPoint, e.Graphic.Geometry as MapPoint));
+            _elementLayer.Children.Add(infoWindow);
             e.Graphic.Select();//Graphic被选中颜色变化表示由多个Symbol组成的混合Graphic的宽度发生变化
 
             //真实效果中改为Zoom+Pan的效果
