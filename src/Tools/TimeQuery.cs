@@ -172,9 +172,9 @@ namespace esridemo.Tools
                 else
                     strDay = i.ToString();
 
-                double max = (_FLayer.Graphics.Select(graphic => graphic).Max(a => (double)a.Attributes["D11" + strDay]));
+                double max = (_FLayer.Graphics.Max(a => (double)a.Attributes["D11" + strDay]));
                 _salesmax = _salesmax > max ? _salesmax : max;
-                double min = (_FLayer.Graphics.Select(graphic => graphic).Min(a => (double)a.Attributes["D11" + strDay]));
+                double min = (_FLayer.Graphics.Min(a => (double)a.Attributes["D11" + strDay]));
                 _salesmin = _salesmin < min ? _salesmin : min;
                
             }
